@@ -21,8 +21,8 @@ namespace ValleTra
             {
                 // A Sentry Data Source Name (DSN) is required.
                 // See https://docs.sentry.io/concepts/key-terms/dsn-explainer/
-                // You can set it in the SENTRY_DSN environment variable, or you can set it in code here.
-                options.Dsn = "<SENTRY_DSN>";
+                // It is read from the SENTRY_DSN environment variable; unset, it is empty and Sentry is off.
+                options.Dsn = Environment.GetEnvironmentVariable("SENTRY_DSN") ?? "";
                 // Debug output and a sample rate of 1.0 trace every transaction, so every
                 // operation is sent.
                 options.Debug = true;

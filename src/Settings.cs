@@ -151,11 +151,11 @@ namespace ValleTra
         }
 
         /// <summary>
-        /// No default value attribute, so an unset value reads as DateTime.MinValue, which the view
-        /// model treats as "Never".
+        /// The default reads as DateTime.MinValue, which the view model treats as "Never".
         /// </summary>
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0001-01-01T00:00:00")]
         public DateTime LastCheckin
         {
             get
@@ -214,6 +214,36 @@ namespace ValleTra
             set
             {
                 this["LastFingerprintName"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool DebugEnabled
+        {
+            get
+            {
+                return ((bool)(this["DebugEnabled"]));
+            }
+            set
+            {
+                this["DebugEnabled"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool ReportSerials
+        {
+            get
+            {
+                return ((bool)(this["ReportSerials"]));
+            }
+            set
+            {
+                this["ReportSerials"] = value;
             }
         }
     }

@@ -17,6 +17,9 @@ namespace ValleTra.Types
 
         [JsonPropertyName("requestNewUrl")]
         public bool RequestNewUrl { get; set; }
+
+        [JsonPropertyName("localUsername")]
+        public string? LocalUsername { get; set; }
     }
 
     /// <summary>
@@ -32,5 +35,8 @@ namespace ValleTra.Types
 
         [JsonPropertyName("enableDebug")]
         public bool EnableDebug { get; set; }
+
+        [JsonPropertyName("reportSerials")]
+        public bool? ReportSerials { get; set; }
     }
 }

@@ -22,6 +22,42 @@ namespace ValleTra.Types
     }
 
     /// <summary>
+    /// A named place; it matches when all of its rules hold.
+    /// </summary>
+    internal struct Fingerprint
+    {
+        [JsonPropertyName("fingerprintId")]
+        public required string FingerprintId { get; set; }
+
+        [JsonPropertyName("name")]
+        public required string Name { get; set; }
+
+        [JsonPropertyName("locationPoint")]
+        public required LocationPoint LocationPoint { get; set; }
+
+        [JsonPropertyName("rules")]
+        public required List<FingerprintRule> Rules { get; set; }
+    }
+
+    /// <summary>
+    /// Holds when all of its conditions hold.
+    /// </summary>
+    internal struct FingerprintRule
+    {
+        [JsonPropertyName("conditions")]
+        public required List<FingerprintCondition> Conditions { get; set; }
+    }
+
+    internal struct FingerprintConditionArgument
+    {
+        [JsonPropertyName("name")]
+        public required string Name { get; set; }
+
+        [JsonPropertyName("value")]
+        public required string Value { get; set; }
+    }
+
+    /// <summary>
     /// Argument names looked up in condition arguments; they must match the keys the backend writes
     /// exactly.
     /// </summary>
@@ -42,6 +78,7 @@ namespace ValleTra.Types
     internal struct FingerprintCondition
     {
         [JsonPropertyName("type")]
+        [JsonConverter(typeof(JsonStringEnumConverter))]
         public FingerprintConditionType Type { get; set; }
 
         [JsonPropertyName("arguments")]

@@ -9,13 +9,19 @@ namespace ValleTra.Types
         /// Which Locationpoint this presence request applies to.
         /// </summary>
         [JsonPropertyName("locationPoint")]
-        public LocationPoint LocationPoint { get; set; }
+        public LocationPoint? LocationPoint { get; set; }
         
         /// <summary>
         /// The id of the fingerprint that matched to cause this presence request.
         /// </summary>
         [JsonPropertyName("fingerprintId")]
-        public string FingerprintId { get; set; }
+        public string? FingerprintId { get; set; }
+
+        /// <summary>
+        /// Serial numbers of peripherals attached since the last presence request.
+        /// </summary>
+        [JsonPropertyName("serialNumbers")]
+        public string[] SerialNumbers { get; set; }
         
         /// <summary>
         /// The time this presence request is being generated

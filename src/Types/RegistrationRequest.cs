@@ -42,4 +42,22 @@ namespace ValleTra.Types
         [JsonPropertyName("payload")]
         public string? Payload { get; set; }
     }
+
+    /// <summary>
+    /// The decrypted registration payload; the nonce goes back in RegistrationCompletionRequest.
+    /// </summary>
+    public struct RegistrationResponsePayload
+    {
+        [JsonPropertyName("secret")]
+        public string Secret { get; set; }
+
+        [JsonPropertyName("projectId")]
+        public string ProjectId { get; set; }
+
+        [JsonPropertyName("instanceId")]
+        public string InstanceId { get; set; }
+
+        [JsonPropertyName("nonce")]
+        public string Nonce { get; set; }
+    }
 }

@@ -23,7 +23,7 @@ namespace ValleTra.Types
         /// <summary>
         /// Its JSON spelling is "warn", not the member name.
         /// </summary>
-        [JsonPropertyName("warn")]
+        [JsonStringEnumMemberName("warn")]
         warning,
         [JsonPropertyName("error")]
         error,
