@@ -8,8 +8,8 @@ namespace ValleTra.Controls;
 /// </summary>
 public sealed partial class MachineInfoControl : UserControl {
 
-    private MachineState _machineState;
-    public MachineState MachineState {
+    private MachineState? _machineState;
+    public MachineState? MachineState {
         get {
             return _machineState;
         }
@@ -21,8 +21,8 @@ public sealed partial class MachineInfoControl : UserControl {
         }
     }
 
-    private UserState _userState;
-    public UserState UserState {
+    private UserState? _userState;
+    public UserState? UserState {
         get {
             return _userState;
         }

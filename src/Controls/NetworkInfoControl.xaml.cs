@@ -10,8 +10,8 @@ namespace ValleTra.Controls;
 /// </summary>
 public sealed partial class NetworkInfoControl : UserControl {
 
-    private NetworkMonitor _networkMonitor;
-    public NetworkMonitor NetworkMonitor {
+    private NetworkMonitor? _networkMonitor;
+    public NetworkMonitor? NetworkMonitor {
         get {
             return _networkMonitor;
         }

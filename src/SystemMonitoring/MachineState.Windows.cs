@@ -116,13 +116,14 @@ namespace ValleTra.SystemMonitoring
     /// </summary>
     void ApplyMonitors(List<PeripheralInformation> monitors)
     {
-      foreach (var removed in _peripherals!.Except(monitors).ToList())
+      var peripherals = _peripherals!;
+      foreach (var removed in peripherals.Except(monitors).ToList())
       {
-        _peripherals.Remove(removed);
+        peripherals.Remove(removed);
       }
-      foreach (var added in monitors.Except(_peripherals).ToList())
+      foreach (var added in monitors.Except(peripherals).ToList())
       {
-        _peripherals.Add(added);
+        peripherals.Add(added);
       }
     }
   }
