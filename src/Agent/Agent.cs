@@ -107,7 +107,7 @@ namespace ValleTra.Agent
         /// Newly attached peripherals waiting for the next presence send; cleared only after a send
         /// succeeds.
         /// </summary>
-        private List<PeripheralInformation> _unreportedPeripherals = new List<PeripheralInformation>();
+        private readonly List<PeripheralInformation> _unreportedPeripherals = new List<PeripheralInformation>();
 
         #region Agent Info
         /// <summary>
@@ -242,7 +242,10 @@ namespace ValleTra.Agent
             _checkinTimer?.Dispose();
             _fingerprintCheckTimer?.Stop();
             _fingerprintCheckTimer?.Dispose();
+            _timeOfDayTimer?.Stop();
+            _timeOfDayTimer?.Dispose();
             NetworkMonitor.NetworkStateChanged -= OnNetworkStateChanged;
+            MachineState.Peripherals.CollectionChanged -= Peripherals_CollectionChanged;
         }
 
         /// <summary>
@@ -374,8 +377,8 @@ namespace ValleTra.Agent
             if (difference.Any())
             {
                 _logger.Debug($"New peripherals detected: {string.Join(", ", difference.Select(p => p.SerialNumber))}");
-                // Replaces, rather than adds to, any batch still waiting from an earlier change.
-                _unreportedPeripherals = new List<PeripheralInformation>(difference);
+                // Adds to any batch still waiting from an earlier change.
+                lock (_unreportedPeripherals) _unreportedPeripherals.AddRange(difference);
                 // Clearing LastFingerprint means the matched fingerprint is resent along with the
                 // serials.
                 Refresh();
@@ -477,7 +480,9 @@ namespace ValleTra.Agent
                     var fingerprint = new_fingerprint;
                     // Peripherals without a serial number are left out of the payload but are
                     // still cleared from the queue on success.
-                    var serialNumbers = _unreportedPeripherals
+                    PeripheralInformation[] peripherals;
+                    lock (_unreportedPeripherals) peripherals = _unreportedPeripherals.ToArray();
+                    var serialNumbers = peripherals
                         .Where(p => !string.IsNullOrEmpty(p.SerialNumber))
                         .Select(p => p.SerialNumber)
                         .ToArray();
@@ -490,14 +495,15 @@ namespace ValleTra.Agent
                         fingerprint?.FingerprintId,
                         serialNumbers,
                         DateTime.Now,
-                        _fingerprintFile.Value.FingerprintVersion
+                        _fingerprintFile?.FingerprintVersion ?? 0
                     );
                     // State changes only after the send returns, so a failed send keeps the queue
                     // and the old fingerprint for a retry; when only serials were sent,
                     // LastFingerprint becomes null.
                     LastFingerprint = new_fingerprint;
                     Settings.LastFingerprintName = new_fingerprint.HasValue ? new_fingerprint.Value.Name : "";
-                    _unreportedPeripherals.Clear();
+                    // Only the peripherals sent are removed; any queued during the send stay.
+                    lock (_unreportedPeripherals) _unreportedPeripherals.RemoveAll(peripherals.Contains);
                     _lastPresenceSent = DateTime.Now;
                 }
                 catch (Exception e)

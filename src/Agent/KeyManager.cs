@@ -26,7 +26,9 @@ namespace ValleTra.Agent
         {
             try
             {
-                var cspParams = new CspParameters { KeyContainerName = containerName };
+                // UseExistingKey makes the provider throw rather than create a key in an empty
+                // container.
+                var cspParams = new CspParameters { KeyContainerName = containerName, Flags = CspProviderFlags.UseExistingKey };
                 using var rsaProvider = new RSACryptoServiceProvider(cspParams);
                 // True when the container holds a private key or, failing that, when its public
                 // modulus can be exported; a CryptographicException means no usable key.

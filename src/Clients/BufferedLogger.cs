@@ -1,7 +1,7 @@
 /*
  * Collects log entries in a concurrent queue and sends them in batches through LoggingClient. Log
  * adds an entry and starts a flush once the queue reaches the buffer size. A timer also starts a
- * flush on every interval, and Dispose stops the timer and runs a last flush to completion. Only
+ * flush on every interval, and Dispose stops the timer and flushes the queue to completion. Only
  * one flush runs at a time, and the connection values are read through delegates at each flush.
  */
 using System;
@@ -179,7 +179,14 @@ public class BufferedLogger : IDisposable
         _disposed = true;
 
         _timer.Dispose();
-        // Blocks until the last flush ends; this flush sends at most one batch.
-        FlushAsync().GetAwaiter().GetResult();
+        // Waits for a flush already running, then blocks while batches are sent until the queue is
+        // empty or a flush takes nothing.
+        SpinWait.SpinUntil(() => !_isFlushing);
+        int queued;
+        do
+        {
+            queued = _logBuffer.Count;
+            FlushAsync().GetAwaiter().GetResult();
+        } while (!_logBuffer.IsEmpty && _logBuffer.Count < queued);
     }
 }

@@ -99,12 +99,12 @@ namespace ValleTra.SystemMonitoring
         /// </summary>
         private async void SendNetworkStateChanged()
         {
+            var tokenSource = new CancellationTokenSource();
             // Cancel any existing task
-            _stateChangeTokenSource?.Cancel();
+            Interlocked.Exchange(ref _stateChangeTokenSource, tokenSource)?.Cancel();
             // Each change cancels the previous pending delay. For example, changes at 0 s, 3 s and
             // 5 s produce a single event at 15 s.
-            _stateChangeTokenSource = new CancellationTokenSource();
-            var token = _stateChangeTokenSource.Token;
+            var token = tokenSource.Token;
 
             // This method is async void, so any exception other than cancellation, including one
             // from a handler, escapes to the synchronisation context.
@@ -117,8 +117,8 @@ namespace ValleTra.SystemMonitoring
                 // Trigger the NetworkStateChanged event
                 NetworkStateChanged?.Invoke(this, EventArgs.Empty);
 
-                // Clear token source after successful delay
-                _stateChangeTokenSource = null;
+                // Clear token source after successful delay, unless a newer change replaced it
+                Interlocked.CompareExchange(ref _stateChangeTokenSource, null, tokenSource);
             }
             catch (TaskCanceledException)
             {

@@ -1,6 +1,6 @@
 /*
  * Shared enums for peripherals, log levels, device types and fingerprint rule conditions; each
- * serialized member carries a JsonPropertyName giving its lowercase or camelCase spelling.
+ * serialized member carries a JsonStringEnumMemberName giving its lowercase or camelCase spelling.
  */
 using System.Text.Json.Serialization;
 using System.Text.Json;
@@ -16,24 +16,24 @@ namespace ValleTra.Types
 
     public enum LogLevel
     {
-        [JsonPropertyName("debug")]
+        [JsonStringEnumMemberName("debug")]
         debug,
-        [JsonPropertyName("info")]
+        [JsonStringEnumMemberName("info")]
         info,
         /// <summary>
         /// Its JSON spelling is "warn", not the member name.
         /// </summary>
         [JsonStringEnumMemberName("warn")]
         warning,
-        [JsonPropertyName("error")]
+        [JsonStringEnumMemberName("error")]
         error,
     }
 
     public enum AgentDeviceType
     {
-        [JsonPropertyName("mac")]
+        [JsonStringEnumMemberName("mac")]
         mac,
-        [JsonPropertyName("windows")]
+        [JsonStringEnumMemberName("windows")]
         windows,
     }
 
@@ -41,17 +41,17 @@ namespace ValleTra.Types
     /// Kinds of network test a fingerprint rule can apply, plus Or.
     /// </summary>
     enum FingerprintConditionType { 
-        [JsonPropertyName("internalIp")]
+        [JsonStringEnumMemberName("internalIp")]
         InternalIp,
-        [JsonPropertyName("externalIp")]
+        [JsonStringEnumMemberName("externalIp")]
         ExternalIp,
-        [JsonPropertyName("ping")]
+        [JsonStringEnumMemberName("ping")]
         Ping,
-        [JsonPropertyName("webContent")]
+        [JsonStringEnumMemberName("webContent")]
         WebContent,
-        [JsonPropertyName("tcpConnection")]
+        [JsonStringEnumMemberName("tcpConnection")]
         TcpConnection,
-        [JsonPropertyName("or")]
+        [JsonStringEnumMemberName("or")]
         Or,
     }
 }

@@ -102,8 +102,8 @@ namespace ValleTra.ViewModels
             // notifications are dropped here rather than forwarded.
             if (string.IsNullOrEmpty(e.PropertyName)) return;
             OnPropertyChanged(e.PropertyName);
-            // The result is derived from LastCheckin, which the agent writes after the success flag.
-            if (e.PropertyName == nameof(LastCheckin)) OnPropertyChanged(nameof(LastCheckinResult));
+            // The result is derived from LastCheckin and the success flag.
+            if (e.PropertyName is nameof(LastCheckin) or nameof(ObservableSettings.LastCheckinSuccess)) OnPropertyChanged(nameof(LastCheckinResult));
         }
 
         protected virtual void OnPropertyChanged(string propertyName)

@@ -43,7 +43,7 @@ public class SettingsTests
         ObservableSettings.Instance.LastCheckinSuccess = false;
         ObservableSettings.Instance.LastCheckin = now;
 
-        Assert.Equal(["LastCheckinSuccess", "LastCheckin", "LastCheckinResult"], changed);
+        Assert.Equal(["LastCheckinSuccess", "LastCheckinResult", "LastCheckin", "LastCheckinResult"], changed);
         Assert.Equal(now.ToString(), viewModel.LastCheckin);
         Assert.Equal("Failed", viewModel.LastCheckinResult);
     }
