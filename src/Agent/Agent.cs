@@ -118,12 +118,12 @@ namespace ValleTra.Agent
         {
             get
             {
-                var _agentId = Settings.AgentId;
-                if (Guid.Empty.Equals(_agentId)) {
-                    _agentId = Guid.NewGuid();
-                    Settings.AgentId = _agentId;
+                var agentId = Settings.AgentId;
+                if (Guid.Empty.Equals(agentId)) {
+                    agentId = Guid.NewGuid();
+                    Settings.AgentId = agentId;
                 }
-                return _agentId.ToString();
+                return agentId.ToString();
             }
         }
 

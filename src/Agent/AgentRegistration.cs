@@ -99,12 +99,12 @@ namespace ValleTra.Agent
             var registrationRequestUri = new Uri($"{_baseUri}/registration");
             // The request is written in camelCase with null properties omitted; the response below
             // is read with default options.
-            var payload = new JsonSerializerOptions
+            var serializerOptions = new JsonSerializerOptions
             {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
                 DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
             };
-            var responseMessage = await client.PostAsJsonAsync(registrationRequestUri, registrationRequest, payload);
+            var responseMessage = await client.PostAsJsonAsync(registrationRequestUri, registrationRequest, serializerOptions);
             // A non-success status throws HttpRequestException, which propagates through
             // RegisterAgent to CheckIn.
             responseMessage.EnsureSuccessStatusCode();
