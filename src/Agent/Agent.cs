@@ -158,7 +158,7 @@ namespace ValleTra.Agent
         /// </summary>
         public async void Start()
         {
-            KeyManager.ClearKeys("ValleTra" + AgentId.ToString());
+            KeyManager.ClearKeys("ValleTra" + AgentId);
             // A configuration failure is reported and swallowed, leaving the endpoint and key
             // empty while the timers still start.
             try
@@ -477,7 +477,6 @@ namespace ValleTra.Agent
             {
                 try
                 {
-                    var fingerprint = new_fingerprint;
                     // Peripherals without a serial number are left out of the payload but are
                     // still cleared from the queue on success.
                     PeripheralInformation[] peripherals;
@@ -486,13 +485,13 @@ namespace ValleTra.Agent
                         .Where(p => !string.IsNullOrEmpty(p.SerialNumber))
                         .Select(p => p.SerialNumber)
                         .ToArray();
-                    _logger.Debug($"Sending presence for fingerprint: {fingerprint?.FingerprintId} at {fingerprint?.LocationPoint}, serials: {serialNumbers.Length}");
+                    _logger.Debug($"Sending presence for fingerprint: {new_fingerprint?.FingerprintId} at {new_fingerprint?.LocationPoint}, serials: {serialNumbers.Length}");
                     // A new client for each send, built from the current project and instance ids.
                     var presenceClient = new ValleTra.Clients.PresenceClient(_endpoint, AgentId, ProjectId, InstanceId);
                     await presenceClient.SendPresence(
                         AgentId,
-                        fingerprint?.LocationPoint,
-                        fingerprint?.FingerprintId,
+                        new_fingerprint?.LocationPoint,
+                        new_fingerprint?.FingerprintId,
                         serialNumbers,
                         DateTime.Now,
                         _fingerprintFile?.FingerprintVersion ?? 0

@@ -33,7 +33,7 @@ namespace ValleTra.Agent
             _registrationKey = registrationKey;
             // Uses the same container name that Start clears, so each run discards the key pair
             // made here.
-            _keyName = "ValleTra" + Agent.AgentId.ToString();
+            _keyName = "ValleTra" + Agent.AgentId;
         }
 
         public async Task RegisterAgent(MachineState machineState, UserState userState)
@@ -71,11 +71,9 @@ namespace ValleTra.Agent
             KeyManager.GenerateKeys(_keyName);
 
             var publicKey = KeyManager.GetPublicKeyPem(_keyName);
-            var guid = Agent.AgentId;
-
             var registrationRequest = new RegistrationRequest
             {
-                AgentId = guid,
+                AgentId = Agent.AgentId,
                 RegistrationKey = _registrationKey,
                 AgentInformation = new AgentInformation
                 {
