@@ -1,7 +1,7 @@
 /*
- * Holds the one BufferedLogger of the process. Its delegates read the endpoint from config.plist and
- * the agent, project and instance ids from Agent at each flush, so lines logged before
- * registration are sent once the ids exist.
+ * Holds the one BufferedLogger of the process. Its delegates read the agent, project and instance
+ * ids from Agent at each flush, so lines logged before registration are sent once the ids exist;
+ * the endpoint is read from config.plist at the first flush only, as the file does not change.
  */
 using ValleTra.Clients;
 using ValleTra.Configuration;
@@ -10,8 +10,10 @@ namespace ValleTra.Logging;
 
 public static class LoggerProvider
 {
+    private static readonly Lazy<string?> Endpoint = new(ReadEndpoint);
+
     public static BufferedLogger Instance { get; } = new BufferedLogger(
-        ReadEndpoint,
+        () => Endpoint.Value,
         () => Agent.Agent.AgentId,
         () => Agent.Agent.ProjectId,
         () => Agent.Agent.InstanceId);
